@@ -84,7 +84,7 @@ namespace System.ServiceProcess
         {
             get
             {
-                var status = Record().Last(line => line.StartsWith("Status=")).Substring("Status=".Length);
+                var status = File.ReadAllLines(ExistingRecord()).Last(line => line.StartsWith("Status=")).Substring("Status=".Length);
                 return (ServiceControllerStatus)Enum.Parse(typeof(ServiceControllerStatus), status);
             }
         }
@@ -103,17 +103,17 @@ namespace System.ServiceProcess
         {
         }
 
-        private string[] Record()
+        private string ExistingRecord()
         {
-            if (!File.Exists(RecordPath(name)))
+            var path = RecordPath(name);
+            if (!File.Exists(path))
                 throw new InvalidOperationException($"Service {name} was not found on computer '.'.");
-            return File.ReadAllLines(RecordPath(name));
+            return path;
         }
 
         private void SetStatus(ServiceControllerStatus status)
         {
-            Record();
-            File.AppendAllLines(RecordPath(name), new[] { $"Status={status}" });
+            File.AppendAllLines(ExistingRecord(), new[] { $"Status={status}" });
         }
     }
 }
