@@ -92,10 +92,10 @@ namespace DataLoaderService
 
                 // Starts DataLoaderServiceTray.exe
                 Directory.SetCurrentDirectory(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location));
-                Process.Start(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + "\\DataLoaderServiceTray.exe");
+                Process.Start(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + "\\DataLoaderServiceTray.exe")?.Dispose();
 
                 // Start process to adjust registry permissions
-                new Process()
+                using (var regini = new Process()
                 {
                     StartInfo =
                     {
@@ -103,7 +103,10 @@ namespace DataLoaderService
                         Arguments = "\"" + Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + "\\ModifyRegistryPermissions.txt\"",
                         CreateNoWindow = true
                     }
-                }.Start();
+                })
+                {
+                    regini.Start();
+                }
 
                 //Removes Registry key HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\Windows\CurrentVersion\Run\DataLoaderServiceTray
                 try
