@@ -5,9 +5,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
-using System.Runtime.CompilerServices;
 using Microsoft.Win32;
-using Microsoft.VisualBasic.CompilerServices;
 using System.ServiceProcess;
 
 namespace DataLoaderService
@@ -193,8 +191,7 @@ namespace DataLoaderService
                     var exceptionDataEnumerator = pException.Data.GetEnumerator();
                     while (exceptionDataEnumerator.MoveNext())
                     {
-                        var data = RuntimeHelpers.GetObjectValue(exceptionDataEnumerator.Current);
-                        msg += $@"- '{RuntimeHelpers.GetObjectValue(NewLateBinding.LateGet(data, null, "Key", new object[0], null, null, null))}': '{RuntimeHelpers.GetObjectValue(NewLateBinding.LateGet(data, null, "Value", new object[0], null, null, null))}'" + "\r\n";
+                        msg += $"- '{exceptionDataEnumerator.Key}': '{exceptionDataEnumerator.Value}'\r\n";
                     }
                 }
 
