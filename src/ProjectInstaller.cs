@@ -141,8 +141,7 @@ namespace DataLoaderService
                 }
 
                 // Kill the tray if opened
-                Process trayProcess;
-                trayProcess = Process.GetProcessesByName("DataLoaderServiceTray").FirstOrDefault();
+                var trayProcess = Process.GetProcessesByName("DataLoaderServiceTray").FirstOrDefault();
                 trayProcess?.Kill();
             }
             catch (Exception ex)
